@@ -53,9 +53,10 @@ public class RenameEngine
         var taken = Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var targets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var invalid = Path.GetInvalidFileNameChars();
         foreach (var item in items)
         {
-            if (item.NewName.Length == 0 || item.NewName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            if (item.NewName.Length == 0 || item.NewName.IndexOfAny(invalid) >= 0)
                 throw new InvalidOperationException($"«{item.NewName}» no es un nombre de archivo válido.");
             if (!targets.Add(item.NewName))
                 throw new InvalidOperationException($"Más de un archivo recibiría el nombre «{item.NewName}».");
@@ -97,14 +98,12 @@ public class RenameEngine
         foreach (var entry in journal.Entries)
         {
             var temporary = Path.Combine(journal.Folder, entry.Temporary);
-            if (File.Exists(temporary))
+            if (!File.Exists(temporary))
             {
-                moved.Add(entry);
-                continue;
+                // A file that never left its original name stays where it is.
+                if (journal.Pass == 1) continue;
+                File.Move(Path.Combine(journal.Folder, entry.NewName), temporary);
             }
-            // A file that never left its original name stays where it is.
-            if (journal.Pass == 1) continue;
-            File.Move(Path.Combine(journal.Folder, entry.NewName), temporary);
             moved.Add(entry);
         }
         // Now every file is under its original or temporary name, as in pass 1, so an undo that

@@ -1,5 +1,4 @@
 using ObdeRex;
-using Reno;
 using Xunit;
 
 namespace Reno.Tests;
