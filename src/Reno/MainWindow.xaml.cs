@@ -174,13 +174,13 @@ public partial class MainWindow : Window
         try
         {
             var options = Options();
-            var demoFiles = new[]
+            var placeholders = new[]
             {
                 new FileItem("", 0, default), new FileItem("", 0, default), new FileItem("", 0, default)
             };
             // The sample is built with KeepName forced off, so it only shows prefix, number and
             // suffix, and the placeholder names never appear in it.
-            var sample = RenameEngine.Plan(demoFiles, options with { KeepName = false });
+            var sample = RenameEngine.Plan(placeholders, options with { KeepName = false });
             SequenceExample.Text = string.Join(" → ", sample.Select(r => r.NewName));
             plan = RenameEngine.Plan(selected.Select(r => r.File), options);
             // Keyed by the original file name, ignoring case, to match the selection lookup. Rows
